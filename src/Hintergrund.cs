@@ -1,0 +1,29 @@
+namespace Dragonica
+{
+    /// <summary>
+    /// Bilder und sonstige Dateien in Base64 eingebettet
+    /// </summary>
+    public static partial class Hintergrund
+    {
+        private static System.Drawing.Image _bild = null;
+        private static readonly string[] _daten;
+        
+        /// <summary>
+        /// Bild mit dem Hintergrundbild in zusammen gesetzter Base64 liefern
+        /// </summary>
+        public static System.Drawing.Image Bild()
+        {
+            if (_bild == null)
+            {
+                // The pieces are joined in array order into one Base64 text, so their order must
+                // stay unchanged.
+                var s = string.Concat(_daten);
+                byte[] bilddaten = System.Convert.FromBase64String(s);
+                // The stream must stay open while the image is used, so it is not disposed here.
+                _bild = System.Drawing.Image.FromStream(new System.IO.MemoryStream(bilddaten));
+            }
+            // Every caller receives this same shared instance.
+            return _bild;
+        }
+    }
+}
