@@ -594,7 +594,7 @@ namespace Dragonica
         {
             try
             {
-                string basis = Path.GetFullPath(_ordner.Length == 0 ? "." : _ordner).TrimEnd('\\', '/') + "\\";
+                string basis = Path.GetFullPath(_ordner.Length == 0 ? "." : _ordner).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 string ziel = Path.GetFullPath(Path.Combine(basis, relativ.Replace('/', '\\')));
                 return ziel.StartsWith(basis, StringComparison.OrdinalIgnoreCase) ? ziel : null;
             }
