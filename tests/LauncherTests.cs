@@ -48,11 +48,15 @@ namespace Dragonica.Tests
                 {
                     string fenster = "";
                     Assert.True(Umgebung.Warte(() => (fenster = Umgebung.Xdotool("search --name \"Dragonica Nostalgia\"")) != ""));
-                    Umgebung.Xdotool("mousemove --window " + fenster.Split('\n')[0] + " 400 395 click 1");
-                    Umgebung.Xdotool("key ctrl+a");
-                    Umgebung.Xdotool("type " + u.Pfad("Spiel"));
-                    Umgebung.Xdotool("key Tab");
-                    Assert.True(Umgebung.Warte(() => IniOrdner(u) == u.Pfad("Spiel/Client"), 15), u.Lesen("launcher.ini"));
+                    // Ein Klick, bevor das Fenster Eingaben annimmt, geht verloren: dann noch einmal
+                    Assert.True(Umgebung.Warte(() =>
+                    {
+                        Umgebung.Xdotool("mousemove --window " + fenster.Split('\n')[0] + " 400 395 click 1");
+                        Umgebung.Xdotool("key ctrl+a");
+                        Umgebung.Xdotool("type " + u.Pfad("Spiel"));
+                        Umgebung.Xdotool("key Tab");
+                        return Umgebung.Warte(() => IniOrdner(u) == u.Pfad("Spiel/Client"), 3);
+                    }, 30), u.Lesen("launcher.ini"));
                 }
             }
         }

@@ -107,7 +107,8 @@ namespace Dragonica.Tests
         public void Dispose()
         {
             using (Process p = Process.Start("pkill", "-f " + Ordner)) p.WaitForExit();
-            Thread.Sleep(300);
+            // Erst weiter, wenn sein Fenster fort ist - der nächste Test sucht es sonst mit
+            Warte(() => Xdotool("search --name \"Dragonica Nostalgia\"") == "", 10);
             try { Directory.Delete(Ordner, true); } catch { }
         }
     }
