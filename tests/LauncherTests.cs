@@ -46,12 +46,11 @@ namespace Dragonica.Tests
                 SpielAnlegen(u.Pfad("Spiel/Client"));
                 using (u.Starte(""))
                 {
-                    string fenster = "";
-                    Assert.True(Umgebung.Warte(() => (fenster = Umgebung.Xdotool("search --name \"Dragonica Nostalgia\"")) != ""));
+                    string fenster = Umgebung.Fenster("Dragonica Nostalgia");
                     // Ein Klick, bevor das Fenster Eingaben annimmt, geht verloren: dann noch einmal
                     Assert.True(Umgebung.Warte(() =>
                     {
-                        Umgebung.Xdotool("mousemove --window " + fenster.Split('\n')[0] + " 400 395 click 1");
+                        Umgebung.Xdotool("mousemove --window " + fenster + " 400 395 click 1");
                         Umgebung.Xdotool("key ctrl+a");
                         Umgebung.Xdotool("type " + u.Pfad("Spiel"));
                         Umgebung.Xdotool("key Tab");

@@ -72,12 +72,18 @@ namespace Dragonica.Tests
             return Process.Start(start);
         }
 
-        // Das Meldungsfenster mit diesem Titel abwarten und mit den Tasten beantworten
-        public static void Antworten(string titel, string tasten)
+        // Das erste Fenster mit diesem Titel abwarten
+        public static string Fenster(string titel)
         {
             string fenster = "";
             Assert.True(Warte(() => (fenster = Xdotool("search --name \"" + titel + "\"")) != ""), "kein Fenster " + titel);
-            Xdotool("windowfocus --sync " + fenster.Split('\n')[0]);
+            return fenster.Split('\n')[0];
+        }
+
+        // Das Meldungsfenster mit diesem Titel abwarten und mit den Tasten beantworten
+        public static void Antworten(string titel, string tasten)
+        {
+            Xdotool("windowfocus --sync " + Fenster(titel));
             Xdotool("key " + tasten);
         }
 
