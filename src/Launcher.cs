@@ -404,10 +404,16 @@ namespace Dragonica
             Fortschritt(0);
             try
             {
-                string ziel = Directory.GetParent(_ordner) != null
+                // Das Paket bringt den Ordner Client mit: ein Ordner dieses Namens wird über seinen
+                // Elternordner gefüllt, jeder andere gewählte Ordner erhält Client darin
+                string ziel = Directory.GetParent(_ordner) != null &&
+                    string.Equals(Path.GetFileName(_ordner), "Client", StringComparison.OrdinalIgnoreCase)
                     ? Directory.GetParent(_ordner).FullName : _ordner;
                 Directory.CreateDirectory(ziel);
                 ZipFile.ExtractToDirectory(zip, ziel);
+                _ordner = OrdnerNormalisieren(_ordner);
+                EinstellungenSchreiben();
+                BeginInvoke(new Action(() => _ordnerFeld.Text = _ordner));
             }
             catch (Exception e)
             {

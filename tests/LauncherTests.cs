@@ -69,15 +69,18 @@ namespace Dragonica.Tests
                 Assert.True(Umgebung.Warte(() => Umgebung.Xdotool("search --name \"Version 7.3.1\"") != ""));
         }
 
+        // Ein gewählter Ordner mit anderem Namen erhält das Paket samt Client darin
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void Erstinstallation_nur_nach_Ja(bool ja)
+        [InlineData(true, "Client")]
+        [InlineData(true, "Spiel")]
+        [InlineData(false, "Client")]
+        public void Erstinstallation_nur_nach_Ja(bool ja, string ordner)
         {
             using (var u = new Umgebung())
             {
                 string daten = u.Daten("1.0");
-                Directory.CreateDirectory(u.Pfad("Client"));
+                Directory.CreateDirectory(u.Pfad(ordner));
+                File.AppendAllText(u.Pfad("launcher.ini"), "Ordner=" + u.Pfad(ordner) + "\n");
                 using (u.Patchserver(daten, null))
                 using (Process p = u.Starte("/auto /nostart"))
                 {
@@ -87,14 +90,14 @@ namespace Dragonica.Tests
                         Assert.True(p.WaitForExit(60000), u.Log);
                         // Config.ini ist danach schon auf den Server umgeschrieben
                         foreach (string datei in Directory.GetFiles(Path.Combine(daten, "Client"), "*", SearchOption.AllDirectories))
-                            if (!datei.EndsWith("Config.ini")) Assert.Equal(File.ReadAllBytes(datei), File.ReadAllBytes(u.Pfad(datei.Substring(daten.Length + 1))));
+                            if (!datei.EndsWith("Config.ini")) Assert.Equal(File.ReadAllBytes(datei), File.ReadAllBytes(Path.Combine(IniOrdner(u), datei.Substring(daten.Length + 8))));
                     }
                     else
                     {
                         Assert.True(Umgebung.Warte(() => Umgebung.Xdotool("search --name \"Neu installieren?\"") == ""));
                         Thread.Sleep(2000);
                         Assert.False(p.HasExited);
-                        Assert.Empty(Directory.GetFileSystemEntries(u.Pfad("Client")));
+                        Assert.Empty(Directory.GetFileSystemEntries(u.Pfad(ordner)));
                     }
                 }
             }
