@@ -232,8 +232,8 @@ namespace Dragonica
                 string wert = zeile.Substring(gleich + 1).Trim();
                 if (schluessel == "ordner") _ordner = wert;
                 else if (schluessel == "server") _server = wert;
-                else if (schluessel == "patchport") int.TryParse(wert, out _patchPort);
-                else if (schluessel == "spielport") int.TryParse(wert, out _spielPort);
+                else if (schluessel == "patchport") { int port; if (int.TryParse(wert, out port)) _patchPort = port; }
+                else if (schluessel == "spielport") { int port; if (int.TryParse(wert, out port)) _spielPort = port; }
             }
         }
 
