@@ -215,6 +215,7 @@ namespace Dragonica
             if (InvokeRequired) { BeginInvoke(new Action<bool>(Knoepfe), an); return; }
             _spielen.Enabled = an;
             _ordnerWaehlen.Enabled = an;
+            _ordnerFeld.Enabled = an;
         }
 
         private string BasisUrl { get { return "http://" + _server + ":" + _patchPort; } }
