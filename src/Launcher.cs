@@ -745,7 +745,7 @@ namespace Dragonica
             {
                 Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe) });
                 Thread.Sleep(2500);
-                this.BeginInvoke(new Action(() => Close()));
+                this.BeginInvoke(new Action(() => { ProtokollSichern(); Close(); }));
             }
             catch (Exception e)
             {
