@@ -89,8 +89,9 @@ namespace Dragonica.Tests
                     {
                         Assert.True(p.WaitForExit(60000), u.Log);
                         // Config.ini ist danach schon auf den Server umgeschrieben
-                        foreach (string datei in Directory.GetFiles(Path.Combine(daten, "Client"), "*", SearchOption.AllDirectories))
-                            if (!datei.EndsWith("Config.ini")) Assert.Equal(File.ReadAllBytes(datei), File.ReadAllBytes(Path.Combine(IniOrdner(u), datei.Substring(daten.Length + 8))));
+                        string paket = Path.Combine(daten, "Client");
+                        foreach (string datei in Directory.GetFiles(paket, "*", SearchOption.AllDirectories))
+                            if (!datei.EndsWith("Config.ini")) Assert.Equal(File.ReadAllBytes(datei), File.ReadAllBytes(Path.Combine(IniOrdner(u), datei.Substring(paket.Length + 1))));
                     }
                     else
                     {
