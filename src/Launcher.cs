@@ -38,9 +38,9 @@ namespace Dragonica
 
         public Launcher()
         {
-            _eigenerOrdner = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-            _iniDatei = System.IO.Path.Combine(_eigenerOrdner, "launcher.ini");
-            _zwischenspeicher = System.IO.Path.Combine(_eigenerOrdner, "launcher-cache.txt");
+            _eigenerOrdner = Path.GetDirectoryName(Application.ExecutablePath);
+            _iniDatei = Path.Combine(_eigenerOrdner, "launcher.ini");
+            _zwischenspeicher = Path.Combine(_eigenerOrdner, "launcher-cache.txt");
 
             Text = "Dragonica Nostalgia";
             ClientSize = new Size(680, 516);
@@ -275,10 +275,10 @@ namespace Dragonica
             var gesehen = new List<string>();
             gesehen.Add(Path.Combine(_eigenerOrdner, "Client"));
             gesehen.Add(_eigenerOrdner);
-            string eltern = System.IO.Path.GetDirectoryName(_eigenerOrdner);
+            string eltern = Path.GetDirectoryName(_eigenerOrdner);
             if (eltern != null)
             {
-                gesehen.Add(System.IO.Path.Combine(eltern, "Client"));
+                gesehen.Add(Path.Combine(eltern, "Client"));
                 gesehen.Add(eltern);
             }
             string[] wurzeln = { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
@@ -291,8 +291,8 @@ namespace Dragonica
                 if (string.IsNullOrEmpty(w)) continue;
                 foreach (string n in namen)
                 {
-                    gesehen.Add(System.IO.Path.Combine(w, n));
-                    gesehen.Add(Path.Combine(System.IO.Path.Combine(w, n), "Client"));
+                    gesehen.Add(Path.Combine(w, n));
+                    gesehen.Add(Path.Combine(Path.Combine(w, n), "Client"));
                 }
             }
             foreach (string p in gesehen)
@@ -316,7 +316,7 @@ namespace Dragonica
         {
             var dialog = new FolderBrowserDialog();
             dialog.Description = "Ordner wählen, in dem das Spiel liegt oder installiert werden soll";
-            if (System.IO.Directory.Exists(_ordner)) dialog.SelectedPath = _ordner;
+            if (Directory.Exists(_ordner)) dialog.SelectedPath = _ordner;
             if (dialog.ShowDialog(this) == DialogResult.OK)
             {
                 _ordner = OrdnerNormalisieren(dialog.SelectedPath);
@@ -798,12 +798,12 @@ namespace Dragonica
             {
                 // Nur ein Mal ablegen - danach liegen lassen, damit sie gelöscht
                 // werden kann, ohne dass bei jedem Start eine neue erscheint
-                string vermerk = System.IO.Path.Combine(_eigenerOrdner, "launcher-verknuepfung.txt");
-                if (System.IO.File.Exists(vermerk)) return;
+                string vermerk = Path.Combine(_eigenerOrdner, "launcher-verknuepfung.txt");
+                if (File.Exists(vermerk)) return;
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                if (string.IsNullOrEmpty(desktop) || !System.IO.Directory.Exists(desktop)) return;
-                string verknuepfung = System.IO.Path.Combine(desktop, "Dragonica Nostalgia.lnk");
-                if (!System.IO.File.Exists(verknuepfung))
+                if (string.IsNullOrEmpty(desktop) || !Directory.Exists(desktop)) return;
+                string verknuepfung = Path.Combine(desktop, "Dragonica Nostalgia.lnk");
+                if (!File.Exists(verknuepfung))
                 {
                     // Bewusst spät aufgelöst: Die Verknüpfung wird nur benutzt, wenn man sie
                     // wirklich anlegen lässt - sonst entsteht keine Abhängigkeit von der Scripting-Schnittstelle
@@ -814,19 +814,19 @@ namespace Dragonica
                         System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { verknuepfung });
                     Type t = link.GetType();
                     t.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link,
-                        new object[] { System.Windows.Forms.Application.ExecutablePath });
+                        new object[] { Application.ExecutablePath });
                     t.InvokeMember("Arguments", System.Reflection.BindingFlags.SetProperty, null, link,
                         new object[] { "/auto" });
                     t.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link,
                         new object[] { _eigenerOrdner });
                     t.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, link,
-                        new object[] { System.Windows.Forms.Application.ExecutablePath + ",0" });
+                        new object[] { Application.ExecutablePath + ",0" });
                     t.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, link,
                         new object[] { "Dragonica Nostalgia starten" });
                     t.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null);
                     Sag("Verknüpfung auf dem Desktop angelegt: Dragonica Nostalgia");
                 }
-                System.IO.File.WriteAllText(vermerk,
+                File.WriteAllText(vermerk,
                     "Diese Datei merkt sich, dass die Desktop-Verknüpfung einmal" + Environment.NewLine +
                     "angelegt wurde. Löschen, wenn sie neu erstellt werden soll." + Environment.NewLine);
             }
@@ -949,7 +949,7 @@ namespace Dragonica
 
         private void ProtokollSichern()
         {
-            try { File.WriteAllText(System.IO.Path.Combine(_eigenerOrdner, "launcher.log"), _protokoll.Text, Encoding.UTF8); }
+            try { File.WriteAllText(Path.Combine(_eigenerOrdner, "launcher.log"), _protokoll.Text, Encoding.UTF8); }
             catch { }
         }
 
@@ -957,8 +957,8 @@ namespace Dragonica
         {
             try
             {
-                string ordner = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-                System.IO.File.AppendAllText(System.IO.Path.Combine(ordner, "launcher-fehler.log"),
+                string ordner = Path.GetDirectoryName(Application.ExecutablePath);
+                File.AppendAllText(Path.Combine(ordner, "launcher-fehler.log"),
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + woher + Environment.NewLine +
                     (ex == null ? "(unbekannt)" : ex.ToString()) + Environment.NewLine + Environment.NewLine, Encoding.UTF8);
             }
@@ -981,16 +981,16 @@ namespace Dragonica
             // Fehler nie stillschweigend verschlucken - sie landen in launcher-fehler.log
             AppDomain.CurrentDomain.UnhandledException += delegate (object s, UnhandledExceptionEventArgs e)
             { FehlerSchreiben("UnhandledException", e.ExceptionObject as Exception); };
-            System.Windows.Forms.Application.ThreadException += delegate (object s, ThreadExceptionEventArgs e)
+            Application.ThreadException += delegate (object s, ThreadExceptionEventArgs e)
             {
                 FehlerSchreiben("ThreadException", e.Exception);
                 MessageBox.Show("Fehler: " + e.Exception.Message, "Dragonica Nostalgia", MessageBoxButtons.OK, MessageBoxIcon.Error);
             };
 
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             ServicePointManager.DefaultConnectionLimit = 8;
-            try { System.Windows.Forms.Application.Run(new Launcher()); }
+            try { Application.Run(new Launcher()); }
             catch (Exception e) { FehlerSchreiben("Application.Run", e); throw; }
         }
     }
