@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Windows.Forms;
-
 namespace Dragonica
 {
     /// <summary>
