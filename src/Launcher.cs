@@ -272,14 +272,14 @@ namespace Dragonica
         private void OrdnerBestimmen()
         {
             if (IstClient(_ordner)) return;
-            var gesehen = new List<string>();
-            gesehen.Add(Path.Combine(_eigenerOrdner, "Client"));
-            gesehen.Add(_eigenerOrdner);
+            var kandidaten = new List<string>();
+            kandidaten.Add(Path.Combine(_eigenerOrdner, "Client"));
+            kandidaten.Add(_eigenerOrdner);
             string eltern = Path.GetDirectoryName(_eigenerOrdner);
             if (eltern != null)
             {
-                gesehen.Add(Path.Combine(eltern, "Client"));
-                gesehen.Add(eltern);
+                kandidaten.Add(Path.Combine(eltern, "Client"));
+                kandidaten.Add(eltern);
             }
             string[] wurzeln = { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                                  Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
@@ -291,11 +291,11 @@ namespace Dragonica
                 if (string.IsNullOrEmpty(w)) continue;
                 foreach (string n in namen)
                 {
-                    gesehen.Add(Path.Combine(w, n));
-                    gesehen.Add(Path.Combine(Path.Combine(w, n), "Client"));
+                    kandidaten.Add(Path.Combine(w, n));
+                    kandidaten.Add(Path.Combine(Path.Combine(w, n), "Client"));
                 }
             }
-            foreach (string p in gesehen)
+            foreach (string p in kandidaten)
                 if (IstClient(p)) { _ordner = p; return; }
             if (_ordner.Length == 0) _ordner = Path.Combine(_eigenerOrdner, "Client");
         }
@@ -449,9 +449,9 @@ namespace Dragonica
 
             var verzeichnis = new List<Eintrag>();
             string version = "?";
-            foreach (string zeile0 in roh.Split('\n'))
+            foreach (string rohzeile in roh.Split('\n'))
             {
-                string zeile = zeile0.TrimEnd('\r');
+                string zeile = rohzeile.TrimEnd('\r');
                 if (zeile.Length == 0) continue;
                 if (zeile[0] == '#')
                 {
@@ -654,7 +654,7 @@ namespace Dragonica
                 anfrage.Timeout = 30000;
                 using (HttpWebResponse antwort = (HttpWebResponse)anfrage.GetResponse())
                 using (Stream quelle = antwort.GetResponseStream())
-                using (FileStream ziel0 = File.Create(ziel))
+                using (FileStream datei = File.Create(ziel))
                 {
                     long gesamt = antwort.ContentLength;
                     byte[] puffer = new byte[262144];
@@ -663,7 +663,7 @@ namespace Dragonica
                     int n;
                     while ((n = quelle.Read(puffer, 0, puffer.Length)) > 0)
                     {
-                        ziel0.Write(puffer, 0, n);
+                        datei.Write(puffer, 0, n);
                         erhalten += n;
                         if (mitFortschritt && gesamt > 0)
                         {
@@ -762,10 +762,10 @@ namespace Dragonica
                 try
                 {
                     string roh;
-                    using (var begehren = new WebClient())
+                    using (var web = new WebClient())
                     {
-                        begehren.Encoding = Encoding.UTF8;
-                        roh = begehren.DownloadString(BasisUrl + "/spielversion");
+                        web.Encoding = Encoding.UTF8;
+                        roh = web.DownloadString(BasisUrl + "/spielversion");
                     }
                     string[] zeilen = roh.Replace("\r", "").Split('\n');
                     if (zeilen.Length == 0) return;
