@@ -5,7 +5,7 @@ namespace Dragonica
     /// </summary>
     public static partial class Hintergrund
     {
-        private static System.Drawing.Image _bild = null;
+        private static System.Drawing.Image _bild;
         private static readonly string[] _daten;
         
         /// <summary>
@@ -17,8 +17,7 @@ namespace Dragonica
             {
                 // The pieces are joined in array order into one Base64 text, so their order must
                 // stay unchanged.
-                var s = string.Concat(_daten);
-                byte[] bilddaten = System.Convert.FromBase64String(s);
+                byte[] bilddaten = System.Convert.FromBase64String(string.Concat(_daten));
                 // The stream must stay open while the image is used, so it is not disposed here.
                 _bild = System.Drawing.Image.FromStream(new System.IO.MemoryStream(bilddaten));
             }
