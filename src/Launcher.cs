@@ -467,8 +467,7 @@ namespace Dragonica
                 if (teile.Length < 3) continue;
                 var e = new Eintrag();
                 e.Pfad = teile[0];
-                long g; long.TryParse(teile[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out g);
-                e.Groesse = g;
+                long.TryParse(teile[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out e.Groesse);
                 e.Hash = teile[2];
                 verzeichnis.Add(e);
             }
