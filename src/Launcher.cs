@@ -204,9 +204,9 @@ namespace Dragonica
         private void Fortschritt(double anteil)
         {
             if (InvokeRequired) { BeginInvoke(new Action<double>(Fortschritt), anteil); return; }
-            int wert = (int)(anteil * 1000);
+            int wert = (int)(anteil * _balken.Maximum);
             if (wert < 0) wert = 0;
-            if (wert > 1000) wert = 1000;
+            if (wert > _balken.Maximum) wert = _balken.Maximum;
             _balken.Value = wert;
         }
 
