@@ -89,9 +89,9 @@ namespace Dragonica.Tests
                     {
                         Assert.True(p.WaitForExit(60000), u.Log);
                         // Config.ini ist danach schon auf den Server umgeschrieben
-                        string paket = Path.Combine(daten, "Client");
+                        string paket = Path.Combine(daten, "Client"), spielordner = IniOrdner(u);
                         foreach (string datei in Directory.GetFiles(paket, "*", SearchOption.AllDirectories))
-                            if (!datei.EndsWith("Config.ini")) Assert.Equal(File.ReadAllBytes(datei), File.ReadAllBytes(Path.Combine(IniOrdner(u), datei.Substring(paket.Length + 1))));
+                            if (!datei.EndsWith("Config.ini")) Assert.Equal(File.ReadAllBytes(datei), File.ReadAllBytes(Path.Combine(spielordner, datei.Substring(paket.Length + 1))));
                     }
                     else
                     {
